@@ -102,7 +102,7 @@ namespace NoBlockingAlly
             }
         }
 
-        internal static bool Settled(string scene)
+        internal static bool Settled(string scene = null)
         {
             var level = NetworkLevelLoader.Instance;
             if (Player() != null && level != null && level.IsOverallLoadingDone && !level.IsGameplayLoading)

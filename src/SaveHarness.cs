@@ -86,7 +86,7 @@ namespace NoBlockingAlly
         }
 
         // Learns the skill if needed, gives mana points until it can be cast, and puts it in quick slot 1.
-        static IEnumerator PrepareConjure(Character player, Action<Skill> done)
+        internal static IEnumerator PrepareConjure(Character player, Action<Skill> done)
         {
             if (player.Inventory.SkillKnowledge.GetItemFromItemID(Conjure) == null)
             {
@@ -111,7 +111,7 @@ namespace NoBlockingAlly
         }
 
         // Casts from quick slot 1 with the game's own button handler, and says what came of it.
-        static IEnumerator Cast(Character player, Action<Character> done)
+        internal static IEnumerator Cast(Character player, Action<Character> done)
         {
             // Allies are captured before the cast, so the new ally is the first one missing from
             // this set.

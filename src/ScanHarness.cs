@@ -151,7 +151,7 @@ namespace NoBlockingAlly
         /// <summary>
         /// The string must match the private field name on `CharacterCamera`.
         /// </summary>
-        static readonly FieldRef<CharacterCamera, Transform> s_cameraPitch = FieldRefAccess<CharacterCamera, Transform>("m_cameraVertHolder");
+        internal static readonly FieldRef<CharacterCamera, Transform> s_cameraPitch = FieldRefAccess<CharacterCamera, Transform>("m_cameraVertHolder");
 
         const float Cell = 0.4f;
         const float Region = 8f;
