@@ -15,7 +15,7 @@ using Xunit;
 // The game as the launcher starts it, in a game folder of its own.
 static class Play
 {
-    class Host : MonoBehaviour { }
+    public class Host : MonoBehaviour { }
 
     static bool s_driven;
 

@@ -58,7 +58,7 @@ public class PushTests
     public void ASecondApproachWithinTheRepushDelayGivesNoSecondPush()
     {
         var (player, ally) = Summoned();
-        var walk = new GameObject("walk").AddComponent<Walker>();
+        var walk = new GameObject("walk").AddComponent<Play.Host>();
         walk.StartCoroutine(MeasureHarness.Walk(player, player.transform.position + player.transform.forward * 20f, _ => { }));
         Play.Until(() => m_pushes.Count > 0, 5f);
         float pushedAt = Time.time;
@@ -71,8 +71,6 @@ public class PushTests
         Play.Until(() => m_pushes.Count > 1, 0.3f);
         Assert.Equal(2, m_pushes.Count);
     }
-
-    class Walker : MonoBehaviour { }
 
     [Fact]
     public void AsideDirectionLeavesTheLineOnTheAllysSideALittleAhead()
