@@ -27,7 +27,8 @@ public class NetworkLevelLoader : MonoBehaviour
 
     public void LoadLevel(string _sceneName, int _spawnPoint, float _fadeOutTime, bool _save)
     {
-        m_loading = _sceneName;
+        // Looked up once: with no layout the loading never ends.
+        m_loading = File.Exists(World.LayoutPath(_sceneName)) ? _sceneName : null;
         m_loadedAt = Time.time + LoadingTime;
         IsOverallLoadingDone = false;
         IsGameplayLoading = true;
@@ -35,7 +36,7 @@ public class NetworkLevelLoader : MonoBehaviour
 
     void Update()
     {
-        if (m_loading == null || Time.time < m_loadedAt || !File.Exists(World.LayoutPath(m_loading))) return;
+        if (m_loading == null || Time.time < m_loadedAt) return;
         Engine.UnloadScene();
         World.Current = new World(File.ReadAllText(World.LayoutPath(m_loading)));
         SceneManager.s_active = new Scene { name = m_loading };
