@@ -144,7 +144,7 @@ namespace NoBlockingAlly
                 return false;
             }
 
-            var narrowest = 0f;
+            var narrowest = float.MaxValue;
             // Samples every 0.25 m from NarrowBefore behind to NarrowAfter ahead. The 0.01 lets
             // the last sample survive float drift, and with both at 0 only the centre is sampled.
             // Missing ground counts as width 0 and fails. The bounds are 0.1 m looser below and
@@ -158,7 +158,7 @@ namespace NoBlockingAlly
                     s_rejected[2]++;
                     return false;
                 }
-                narrowest = Mathf.Max(narrowest, w);
+                narrowest = Mathf.Min(narrowest, w);
             }
 
             // The walk across has to be free of anything in the way.

@@ -210,6 +210,7 @@ namespace NoBlockingAlly
             int rounds = int.TryParse(Arg("--nba-replay-rounds"), out var r) ? r : 3;
             var a = MeasureHarness.Side(p, -1);
             var b = MeasureHarness.Side(p, +1);
+            if (a == null || b == null) { Plugin.Log.LogError("nba-save: FAILED no navmesh on both sides of the gap"); yield break; }
             Log($"loaded {player.Name} in {p.Scene} at {player.transform.position}, {Vector3.Distance(player.transform.position, a.Value):F2} m from side 1; " +
                 $"allies {TestHarness.Allies(player).Count}");
             // Keep the player alive while measuring.
