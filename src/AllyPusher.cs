@@ -53,7 +53,7 @@ namespace NoBlockingAlly
         /// <summary>
         /// Static because the Harmony patches look pushes up here by the ally's CharacterAI.
         /// </summary>
-        static readonly Dictionary<CharacterAI, AllyPusher.Push> s_pushes = new Dictionary<CharacterAI, AllyPusher.Push>();
+        static readonly Dictionary<CharacterAI, Push> s_pushes = new Dictionary<CharacterAI, Push>();
 
         struct Approach { public float Time; public Vector3 Direction; }
         /// <summary>
@@ -182,7 +182,7 @@ namespace NoBlockingAlly
             {
                 // Each approach gives one push at most, even when the repush delay below drops it.
                 m_approaches.Remove(key);
-                var ai = (CharacterAI)(object)ally.CharacterControl;
+                var ai = (CharacterAI)ally.CharacterControl;
                 if (s_pushes.TryGetValue(ai, out var already) && Time.time - already.Since < RepushDelay) return;
                 var aside = ally.transform.position + AsideDirection(toAlly, approach.Direction) * Plugin.StepAsideDistance.Value;
                 s_pushes[ai] = new Push { Aside = aside, Since = Time.time, Until = Time.time + Plugin.StepAsideTime.Value };
