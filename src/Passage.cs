@@ -205,13 +205,13 @@ namespace NoBlockingAlly
             public List<Vector3> points;
         }
 
-        private static void Place(Vector3 p, ref Search a)
+        private static void Place(Vector3 p, ref Search search)
         {
-            if (Vector3.Distance(p, a.around) > a.radius) return;
+            if (Vector3.Distance(p, search.around) > search.radius) return;
             // Cells are 0.5 m wide and 1 m high, and only the first point in a cell is kept.
             // Example: x = 1.2 and x = 1.1 both round to 2.
             var key = new Vector3Int(Mathf.RoundToInt(p.x * 2f), Mathf.RoundToInt(p.y), Mathf.RoundToInt(p.z * 2f));
-            if (a.seen.Add(key)) a.points.Add(p);
+            if (search.seen.Add(key)) search.points.Add(p);
         }
 
         /// <summary>
@@ -219,24 +219,22 @@ namespace NoBlockingAlly
         /// </summary>
         public static IEnumerator Find(Vector3 around, float radius, Action<Found?> done)
         {
-            var from = around;
-            var within = radius;
-            System.Array.Clear(s_rejected, 0, s_rejected.Length);
+            Array.Clear(s_rejected, 0, s_rejected.Length);
             s_closed.Clear();
 
             var mesh = NavMesh.CalculateTriangulation();
             var walkable = new List<Vector3>();
-            var a = new Search { around = from, radius = within, points = walkable, seen = new HashSet<Vector3Int>() };
+            var search = new Search { around = around, radius = radius, points = walkable, seen = new HashSet<Vector3Int>() };
             foreach (var v in mesh.vertices)
             {
                 // A 3 × 3 grid of 0.5 m offsets around each navmesh vertex.
                 for (float x = -0.5f; x <= 0.5f; x += 0.5f)
                     for (float z = -0.5f; z <= 0.5f; z += 0.5f)
-                        Place(v + new Vector3(x, 0f, z), ref a);
+                        Place(v + new Vector3(x, 0f, z), ref search);
             }
             // Adds triangle centroids. The i + 2 guard skips a trailing partial triangle.
             for (int i = 0; i + 2 < mesh.indices.Length; i += 3)
-                Place((mesh.vertices[mesh.indices[i]] + mesh.vertices[mesh.indices[i + 1]] + mesh.vertices[mesh.indices[i + 2]]) / 3f, ref a);
+                Place((mesh.vertices[mesh.indices[i]] + mesh.vertices[mesh.indices[i + 1]] + mesh.vertices[mesh.indices[i + 2]]) / 3f, ref search);
 
             Found? best = null;
             var tries = 0;
@@ -249,7 +247,7 @@ namespace NoBlockingAlly
                     var dir = Quaternion.Euler(0, d, 0) * Vector3.forward;
                     tries++;
                     if (!Check(p, dir, out Found found)) continue;
-                    found.Distance = Vector3.Distance(found.Centre, from);
+                    found.Distance = Vector3.Distance(found.Centre, around);
                     All.Add(found);
                     // A passage more than 0.1 m narrower wins. Within about 0.1 m of the best
                     // width, the closer one wins.
@@ -262,7 +260,7 @@ namespace NoBlockingAlly
             }
 
             Plugin.Log.LogMessage(string.Format("passage: {0} navmesh points, {1} tries within {2} m of {3}: ",
-                    walkable.Count, tries, within, from)
+                    walkable.Count, tries, radius, around)
                 + string.Format("{0}; rejected by width {1}, middle or sides {2}, ",
                     best == null ? "none" : best.Value.ToString(), s_rejected[0], s_rejected[1])
                 + string.Format("narrow part {0}, open line {1}, path {2}",
@@ -275,9 +273,8 @@ namespace NoBlockingAlly
                 if (blocked.Count >= 8) break;
                 if (blocked.Any(p => Vector3.Distance(p, r.centre) < 3f)) continue;
                 blocked.Add(r.centre);
-                float w = r.width; Vector3 c = r.centre, d = r.dir;
                 // Repeats the open-line walk from Check to state the reason.
-                Plugin.Log.LogMessage($"passage: closed {w:F2} m at {c} toward {d}: {WhyNotOpen(c - d * Before, d, Before + After)}");
+                Plugin.Log.LogMessage($"passage: closed {r.width:F2} m at {r.centre} toward {r.dir}: {WhyNotOpen(r.centre - r.dir * Before, r.dir, Before + After)}");
             }
             done(best);
         }
